@@ -127,6 +127,7 @@ namespace PickpocketMod.Tests
             Assert.False(PickpocketCooldown.IsOnCooldown(fresh));
             Assert.Equal(49, registry.Count);
             PickpocketCooldown.Record(fresh);
+            Tick(1);
             Assert.True(PickpocketCooldown.IsOnCooldown(fresh));
             Assert.Single(registry);
         }
