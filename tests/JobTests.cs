@@ -85,6 +85,7 @@ namespace PickpocketMod.Tests
             Pawn thief = Thief(), victim = Victim();
             Thing silver = Give(victim, "silver", 10, 1f);
             Find.WindowStack.Add(new Dialog_PickpocketMinigame(thief, victim, new Dictionary<Thing, int> { [silver] = 4 }, 0.5f));
+            Assert.False(Find.TickManager.DoSingleTick());
             PressSpace(inZone: true);
             for (int i = 0; i < 85; i++) Find.WindowStack.Frame();
 
@@ -115,6 +116,7 @@ namespace PickpocketMod.Tests
             Assert.Equal(50.8f, thief.skills.GetSkill(SkillDefOf.Social).xpSinceLastLevel, 3);
             Assert.Equal("SOH_PickpocketThiefSuccess", Assert.Single(thief.needs.mood.thoughts.memories.Memories).defName);
             Assert.Contains("Thief successfully liberated silver x4 from Vic.", GameOutput.Lines.First());
+            Assert.Contains(GameOutput.Lines, l => l.Contains("Stolen!"));
             Assert.Null(PickpocketResults.Get(thief));
         }
     }

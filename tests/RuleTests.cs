@@ -57,6 +57,28 @@ namespace PickpocketMod.Tests
         }
     }
 
+    public class SelectionRules : ModTest
+    {
+        [Fact]
+        public void RowsGoByStackValueMinusToZeroEmptiesTheCartAndCloseCloses()
+        {
+            Pawn thief = Thief(), victim = Victim();
+            Give(victim, "cloth", 5, 2f);
+            Give(victim, "jade", 1, 12f);
+            Find.WindowStack.Add(new Dialog_PickpocketSelect(thief, victim));
+            Find.WindowStack.Frame();
+            var rows = Widgets.Drawn.Where(d => d.text != null && d.text.Contains(" silver)")).Select(d => d.text).ToList();
+            Assert.Equal(new[] { "Jade (12 silver)", "Cloth x5 (10 silver)" }, rows);
+            Click("Jade");
+            Click("-");
+            Find.WindowStack.Frame();
+            Assert.Contains(Widgets.Drawn, d => d.text == "0 / 1");
+            Assert.Contains(Widgets.Drawn, d => d.text == "Add items to the cart to begin.");
+            Click("Close");
+            Assert.Empty(Find.WindowStack.Windows);
+        }
+    }
+
     public class OddsRules : ModTest
     {
         [Fact]
@@ -215,6 +237,7 @@ namespace PickpocketMod.Tests
             Assert.Equal(25f, thief.skills.GetSkill(SkillDefOf.Social).xpSinceLastLevel);
             Assert.Single(victim.inventory.innerContainer);
             Assert.Contains(GameOutput.Lines, l => l.Contains("Thief was compromised while operating inside Vic's perimeter!"));
+            Assert.Contains(GameOutput.Lines, l => l.Contains("Caught!"));
         }
 
         [Fact]
