@@ -116,8 +116,10 @@ namespace PickpocketMod
         {
             PruneOldEntries();
             // True only if a record exists and fewer than 2500 ticks have passed since it. A pawn
-            // with no record is never on cooldown.
-            return cooldownRegistry.TryGetValue(p.thingIDNumber, out int t) && Find.TickManager.TicksGame - t < TICKS_DURATION;
+            // with no record is never on cooldown, nor is one whose record lies ahead of the
+            // current tick, as after loading an earlier save.
+            return cooldownRegistry.TryGetValue(p.thingIDNumber, out int t) && t <= Find.TickManager.TicksGame &&
+                   Find.TickManager.TicksGame - t < TICKS_DURATION;
         }
 
         public static void Record(Pawn p)
@@ -127,7 +129,7 @@ namespace PickpocketMod
 
         public static int SecondsLeft(Pawn p)
         {
-            if (!cooldownRegistry.TryGetValue(p.thingIDNumber, out int t)) return 0;
+            if (!cooldownRegistry.TryGetValue(p.thingIDNumber, out int t) || t > Find.TickManager.TicksGame) return 0;
             // Integer division truncates. Recorded at tick 1000 and read at tick 1600 gives (2500
             // - 600) / 60 = 31. Past expiry the negative result is clamped to 0.
             return Mathf.Max(0, (TICKS_DURATION - (Find.TickManager.TicksGame - t)) / 60);
@@ -141,7 +143,7 @@ namespace PickpocketMod
             int currentTick = Find.TickManager.TicksGame;
             // Keys are copied into a list first, because removing from a Dictionary while
             // enumerating it throws.
-            var expired = cooldownRegistry.Where(kvp => currentTick - kvp.Value > TICKS_DURATION).Select(kvp => kvp.Key).ToList();
+            var expired = cooldownRegistry.Where(kvp => currentTick - kvp.Value > TICKS_DURATION || kvp.Value > currentTick).Select(kvp => kvp.Key).ToList();
             foreach (var key in expired) cooldownRegistry.Remove(key);
         }
     }

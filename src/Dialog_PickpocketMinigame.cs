@@ -3,7 +3,7 @@
  * that holds one or three randomly placed green zones. Pressing Space while the marker is inside a
  * zone counts as success. The constructor sets the zone layout from the coverage argument and the
  * sweep speed from coverage and the thief's social factor. Each GUI pass first moves the marker
- * and reads Space, then draws. After a press the verdict stays on screen for a short delay, then
+ * (on repaint passes only) and reads Space, then draws. After a press the verdict stays on screen for a short delay, then
  * the outcome and a pickpocket job carrying the cart go to the thief; closing early issues no job.
  */
 using System;
@@ -150,9 +150,10 @@ namespace PickpocketMod
         {
             if (!isSettled)
             {
-                // Movement scales with frame time; on reaching either end the marker is pinned
-                // there and reverses.
-                arrowVector += vectorDirection * computedSpeed * Time.deltaTime;
+                // Movement scales with frame time, once a frame on its repaint event; on reaching
+                // either end the marker is pinned there and reverses.
+                if (Event.current.type == EventType.Repaint)
+                    arrowVector += vectorDirection * computedSpeed * Time.deltaTime;
                 if (arrowVector >= 1f) { arrowVector = 1f; vectorDirection = -1; }
                 else if (arrowVector <= 0f) { arrowVector = 0f; vectorDirection = 1; }
 
@@ -172,8 +173,9 @@ namespace PickpocketMod
             else
             {
                 // After a press the marker freezes, and the verdict stays visible for
-                // TIME_DELAY_OUTCOME seconds before routing.
-                postClosureTimer += Time.deltaTime;
+                // TIME_DELAY_OUTCOME seconds, counted on repaint events, before routing.
+                if (Event.current.type == EventType.Repaint)
+                    postClosureTimer += Time.deltaTime;
                 if (postClosureTimer >= TIME_DELAY_OUTCOME && !lockJobPipeline)
                 {
                     lockJobPipeline = true;

@@ -99,8 +99,9 @@ namespace PickpocketMod
 
                 Thing extracted = victim.inventory.innerContainer.Take(item,
                                       Mathf.Min(count, item.stackCount));
-                operative.inventory.TryAddItemNotForSale(extracted);
+                // The label is read before the add, which may merge the stack away.
                 assetManifestList += extracted.Label + ", ";
+                operative.inventory.TryAddItemNotForSale(extracted);
             }
             // Removes the separator left after the last label.
             assetManifestList = assetManifestList.TrimEnd(',', ' ');

@@ -73,13 +73,13 @@ namespace UnityEngine
         public static float deltaTime;
     }
 
-    public enum EventType { Repaint, MouseDown, KeyDown, Used }
+    public enum EventType { Repaint, Layout, MouseDown, KeyDown, Used }
     public enum KeyCode { None, Space }
     public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, MiddleRight }
 
     public class Event
     {
-        /// <summary>The input event of the frame being drawn; the host sets it.</summary>
+        /// <summary>The event of the pass being drawn; the host sets it.</summary>
         public static Event current = new Event();
         public EventType type = EventType.Repaint;
         public KeyCode keyCode;

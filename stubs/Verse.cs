@@ -124,10 +124,11 @@ namespace Verse
     {
         public ThingOwner innerContainer = new ThingOwner();
 
+        /// <summary>Merges into a stack of the same def, which leaves the added thing at count zero.</summary>
         public void TryAddItemNotForSale(Thing item)
         {
             Thing same = innerContainer.FirstOrDefault(t => t.def == item.def);
-            if (same != null) same.stackCount += item.stackCount;
+            if (same != null) { same.stackCount += item.stackCount; item.stackCount = 0; }
             else innerContainer.Add(item);
         }
     }

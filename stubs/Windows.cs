@@ -34,17 +34,27 @@ namespace Verse
 
         public void Add(Window window) => Windows.Add(window);
 
-        /// <summary>One frame: every open window, in order, gets the input event and draws its contents.</summary>
+        /// <summary>
+        /// One frame, as the engine runs it: a layout pass, the input event's pass if there is one,
+        /// then a repaint pass. In each, every open window, in order, draws its contents; Drawn
+        /// keeps the last pass.
+        /// </summary>
         public void Frame(Event input = null)
         {
             Time.deltaTime = 1f / 60f;
-            Event.current = input ?? new Event();
-            Widgets.Drawn.Clear();
-            foreach (Window window in Windows.ToList())
+            var passes = new List<Event> { new Event { type = EventType.Layout } };
+            if (input != null) passes.Add(input);
+            passes.Add(new Event());
+            foreach (Event pass in passes)
             {
-                if (!Windows.Contains(window)) continue;
-                Vector2 size = window.InitialSize;
-                window.DoWindowContents(new Rect(0f, 0f, size.x - 2f * Window.Margin, size.y - 2f * Window.Margin));
+                Event.current = pass;
+                Widgets.Drawn.Clear();
+                foreach (Window window in Windows.ToList())
+                {
+                    if (!Windows.Contains(window)) continue;
+                    Vector2 size = window.InitialSize;
+                    window.DoWindowContents(new Rect(0f, 0f, size.x - 2f * Window.Margin, size.y - 2f * Window.Margin));
+                }
             }
         }
 

@@ -137,6 +137,10 @@ namespace PickpocketMod.Tests
             Assert.False(PickpocketCooldown.IsOnCooldown(thief));
             Tick(100);
             Assert.Equal(0, PickpocketCooldown.SecondsLeft(thief));
+            PickpocketCooldown.Record(thief);
+            Find.TickManager.TicksGame = 1000;
+            Assert.False(PickpocketCooldown.IsOnCooldown(thief));
+            Assert.Equal(0, PickpocketCooldown.SecondsLeft(thief));
         }
 
         [Fact]
@@ -152,6 +156,10 @@ namespace PickpocketMod.Tests
             Tick(1);
             Assert.True(PickpocketCooldown.IsOnCooldown(fresh));
             Assert.Single(registry);
+            for (int i = 0; i < 49; i++) PickpocketCooldown.Record(new Pawn());
+            Find.TickManager.TicksGame = 0;
+            Assert.False(PickpocketCooldown.IsOnCooldown(fresh));
+            Assert.Empty(registry);
         }
     }
 
@@ -188,6 +196,22 @@ namespace PickpocketMod.Tests
             Find.WindowStack.Frame();
             Assert.False(PickpocketResults.Get(thief));
             Assert.Equal(SOH_JobDefOf.SOH_Pickpocket, thief.jobs.curJob.def);
+        }
+
+        [Fact]
+        public void MarkerMovesAtTheSetSpeedWhateverTheEvents()
+        {
+            Open(0.5f);
+            float Marker() => Widgets.Drawn.Last(d => d.kind == "box" && d.rect.width == 2f).rect.x;
+            float speed = (float)typeof(Dialog_PickpocketMinigame).GetField("computedSpeed",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Find.WindowStack.Windows[0]);
+            Find.WindowStack.Frame();
+            float start = Marker();
+            Find.WindowStack.Frame();
+            Assert.Equal(speed * 460f / 60f, System.Math.Abs(Marker() - start), 2);
+            start = Marker();
+            Find.WindowStack.Frame(new UnityEngine.Event { type = UnityEngine.EventType.MouseDown });
+            Assert.Equal(speed * 460f / 60f, System.Math.Abs(Marker() - start), 2);
         }
 
         [Fact]
