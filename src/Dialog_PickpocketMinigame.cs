@@ -3,8 +3,9 @@
  * that holds one or three randomly placed green zones. Pressing Space while the marker is inside a
  * zone counts as success. The constructor sets the zone layout from the coverage argument and the
  * sweep speed from coverage and the thief's social factor. Each GUI pass first moves the marker
- * (on repaint passes only) and reads Space, then draws. After a press the verdict stays on screen for a short delay, then
- * the outcome and a pickpocket job carrying the cart go to the thief; closing early issues no job.
+ * (on repaint passes only) and reads Space, then draws. After a press the verdict stays on screen
+ * for a short delay, then the outcome and a pickpocket job carrying the cart go to the thief;
+ * closing early issues no job.
  */
 using System;
 using System.Collections.Generic;

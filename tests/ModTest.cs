@@ -77,6 +77,9 @@ namespace PickpocketMod.Tests
             Find.WindowStack.Frame(click);
         }
 
+        /// <summary>The centre of the minigame's marker, the last box the last frame drew.</summary>
+        protected static float MarkerX() => Widgets.Drawn.Last(d => d.kind == "box").rect.x + 1f;
+
         /// <summary>
         /// Draws frames until the minigame's marker sits well inside a green zone (or well outside
         /// all of them), so one more step keeps it there, then presses Space.
@@ -87,7 +90,7 @@ namespace PickpocketMod.Tests
             {
                 Find.WindowStack.Frame();
                 var boxes = Widgets.Drawn.Where(d => d.kind == "box").ToList();
-                float marker = boxes.Last().rect.x + 1f;
+                float marker = MarkerX();
                 var zones = boxes.Where(d => d.color.g == 0.75f).Select(d => d.rect).ToList();
                 bool inside = zones.Any(z => marker > z.x + 10f && marker < z.xMax - 10f);
                 bool outside = zones.All(z => marker < z.x - 10f || marker > z.xMax + 10f);

@@ -202,16 +202,15 @@ namespace PickpocketMod.Tests
         public void MarkerMovesAtTheSetSpeedWhateverTheEvents()
         {
             Open(0.5f);
-            float Marker() => Widgets.Drawn.Last(d => d.kind == "box" && d.rect.width == 2f).rect.x;
             float speed = (float)typeof(Dialog_PickpocketMinigame).GetField("computedSpeed",
                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Find.WindowStack.Windows[0]);
             Find.WindowStack.Frame();
-            float start = Marker();
+            float start = MarkerX();
             Find.WindowStack.Frame();
-            Assert.Equal(speed * 460f / 60f, System.Math.Abs(Marker() - start), 2);
-            start = Marker();
+            Assert.Equal(speed * 460f / 60f, System.Math.Abs(MarkerX() - start), 2);
+            start = MarkerX();
             Find.WindowStack.Frame(new UnityEngine.Event { type = UnityEngine.EventType.MouseDown });
-            Assert.Equal(speed * 460f / 60f, System.Math.Abs(Marker() - start), 2);
+            Assert.Equal(speed * 460f / 60f, System.Math.Abs(MarkerX() - start), 2);
         }
 
         [Fact]
