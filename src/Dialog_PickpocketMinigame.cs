@@ -31,7 +31,7 @@ namespace PickpocketMod
         /// Marker position as a fraction of the bar, from 0 at the left edge to 1 at the right;
         /// compared directly against zone bounds.
         /// </summary>
-        private float  arrowVector;
+        private float  markerPosition;
         /// <summary>
         /// Bar widths per second the marker travels; fixed once the window is built.
         /// </summary>
@@ -50,22 +50,21 @@ namespace PickpocketMod
         /// Each entry holds a zone's start in x and its end in y, in the same 0 to 1 units as the
         /// marker.
         /// </summary>
-        private readonly List<Vector2> spatialTargetZones = new List<Vector2>();
-        private int vectorDirection      = 1;
+        private readonly List<Vector2> targetZones = new List<Vector2>();
+        private int markerDirection      = 1;
         private bool isSettled           = false;
         private bool isSuccessful        = false;
-        private float postClosureTimer   = 0f;
+        private float verdictTimer       = 0f;
         /// <summary>
         /// Set once the outcome has been routed, so later GUI passes before the window actually
         /// closes cannot issue a second job.
         /// </summary>
-        private bool lockJobPipeline     = false;
+        private bool jobRouted           = false;
 
         public Dialog_PickpocketMinigame(
             Pawn thief, Pawn target,
             Dictionary<Thing, int> cart,
             float coverage)
-            : base()
         {
             this.thief  = thief;
             this.target = target;
@@ -80,55 +79,54 @@ namespace PickpocketMod
             closeOnCancel           = false;
 
             // Higher coverage and a higher social factor both slow the marker. Example: coverage
-            // 0.5 gives Lerp 0.65; a social factor of 10 gives p 0.5 and t 0.075, so the speed is
-            // 0.575, inside the 0.3 to 0.9 clamp.
-            float p = PickpocketUtility.SocialFactor(thief) / 20f;
-            float t = p * SINGLE_ZONE_CRIT;
-            computedSpeed = Mathf.Clamp(Mathf.Lerp(0.85f, 0.45f, coverage) - t, 0.3f, 0.9f);
+            // 0.5 gives Lerp 0.65; a social factor of 10 gives socialShare 0.5 and socialSlowdown
+            // 0.075, so the speed is 0.575, inside the 0.3 to 0.9 clamp.
+            float socialShare = PickpocketUtility.SocialFactor(thief) / 20f;
+            float socialSlowdown = socialShare * SINGLE_ZONE_CRIT;
+            computedSpeed = Mathf.Clamp(Mathf.Lerp(0.85f, 0.45f, coverage) - socialSlowdown, 0.3f, 0.9f);
 
             MapZoneDistribution(coverage);
             // The marker starts at a random end and heads toward the other, so the first sweep
             // crosses the whole bar.
-            arrowVector    = UnityEngine.Random.value < 0.5f ? 0f : 1f;
-            vectorDirection = arrowVector < 0.5f ? 1 : -1;
+            markerPosition  = UnityEngine.Random.value < 0.5f ? 0f : 1f;
+            markerDirection = markerPosition < 0.5f ? 1 : -1;
         }
 
         private void MapZoneDistribution(float coverage)
         {
-            spatialTargetZones.Clear();
+            targetZones.Clear();
 
             // Below 0.15 coverage a single zone exactly coverage wide is used; its start is drawn
             // from [0, 1 - coverage] so it never runs past the bar's end.
             if (coverage < SINGLE_ZONE_CRIT)
             {
-                float t = coverage;
-                float v = UnityEngine.Random.Range(0f, 1f - t);
-                spatialTargetZones.Add(new Vector2(v, v + t));
+                float v = UnityEngine.Random.Range(0f, 1f - coverage);
+                targetZones.Add(new Vector2(v, v + coverage));
             }
             else
             {
                 // From 0.15 up, coverage (capped at 0.95) is split equally among three zones, and
                 // the rest of the bar becomes four random gaps: one before, two between and one
                 // after.
-                float x = Mathf.Clamp(coverage, 0.12f, 0.95f);
-                float y = x / ZONES_COUNT;
-                float z = 1f - x;
+                float totalCoverage = Mathf.Clamp(coverage, 0.12f, 0.95f);
+                float zoneWidth = totalCoverage / ZONES_COUNT;
+                float gapSpace = 1f - totalCoverage;
 
                 float[] gaps = new float[ZONES_COUNT + 1];
-                float   sp   = 0f;
-                for (int g = 0; g < gaps.Length; g++) { gaps[g] = UnityEngine.Random.value; sp += gaps[g]; }
-                // Normalising the random weights makes the gaps sum to z, so gaps plus zones fill
+                float   weightSum = 0f;
+                for (int g = 0; g < gaps.Length; g++) { gaps[g] = UnityEngine.Random.value; weightSum += gaps[g]; }
+                // Normalising the weights makes the gaps sum to gapSpace, so gaps plus zones fill
                 // the bar exactly. Example: coverage 0.6 gives zones 0.2 wide and 0.4 of gap space
                 // shared by four gaps.
-                for (int g = 0; g < gaps.Length; g++) gaps[g] = gaps[g] / sp * z;
+                for (int g = 0; g < gaps.Length; g++) gaps[g] = gaps[g] / weightSum * gapSpace;
 
                 float cur = gaps[0];
                 for (int i = 0; i < ZONES_COUNT; i++)
                 {
-                    spatialTargetZones.Add(new Vector2(cur, cur + y));
+                    targetZones.Add(new Vector2(cur, cur + zoneWidth));
                     // The next zone starts after this zone's width plus the following gap; the
                     // final gap is left as trailing space.
-                    cur += y + gaps[i + 1];
+                    cur += zoneWidth + gaps[i + 1];
                 }
             }
         }
@@ -143,27 +141,27 @@ namespace PickpocketMod
                 Close();
                 return;
             }
-            RuntimeProcessing();
+            UpdateTiming();
             RenderGraphicsInterface(inRect);
         }
 
-        private void RuntimeProcessing()
+        private void UpdateTiming()
         {
             if (!isSettled)
             {
                 // Movement scales with frame time, once a frame on its repaint event; on reaching
                 // either end the marker is pinned there and reverses.
                 if (Event.current.type == EventType.Repaint)
-                    arrowVector += vectorDirection * computedSpeed * Time.deltaTime;
-                if (arrowVector >= 1f) { arrowVector = 1f; vectorDirection = -1; }
-                else if (arrowVector <= 0f) { arrowVector = 0f; vectorDirection = 1; }
+                    markerPosition += markerDirection * computedSpeed * Time.deltaTime;
+                if (markerPosition >= 1f) { markerPosition = 1f; markerDirection = -1; }
+                else if (markerPosition <= 0f) { markerPosition = 0f; markerDirection = 1; }
 
                 if (Event.current.type == EventType.KeyDown &&
                     Event.current.keyCode == KeyCode.Space)
                 {
                     // Zone bounds are inclusive, so a press exactly on an edge still counts as a
                     // hit.
-                    isSuccessful = spatialTargetZones.Any(z => arrowVector >= z.x && arrowVector <= z.y);
+                    isSuccessful = targetZones.Any(z => markerPosition >= z.x && markerPosition <= z.y);
                     isSettled    = true;
                     // Consuming the key event keeps Space from also reaching other GUI handlers.
                     Event.current.Use();
@@ -176,10 +174,10 @@ namespace PickpocketMod
                 // After a press the marker freezes, and the verdict stays visible for
                 // TIME_DELAY_OUTCOME seconds, counted on repaint events, before routing.
                 if (Event.current.type == EventType.Repaint)
-                    postClosureTimer += Time.deltaTime;
-                if (postClosureTimer >= TIME_DELAY_OUTCOME && !lockJobPipeline)
+                    verdictTimer += Time.deltaTime;
+                if (verdictTimer >= TIME_DELAY_OUTCOME && !jobRouted)
                 {
-                    lockJobPipeline = true;
+                    jobRouted = true;
                     ExecuteJobRouting();
                     Close();
                 }
@@ -210,7 +208,7 @@ namespace PickpocketMod
 
             Widgets.DrawBoxSolid(barRect, new Color(0.45f, 0.15f, 0.15f));
 
-            foreach (Vector2 zone in spatialTargetZones)
+            foreach (Vector2 zone in targetZones)
             {
                 Widgets.DrawBoxSolid(
                     new Rect(barX + zone.x * METRIC_BAR_W, layout_y,
@@ -222,7 +220,7 @@ namespace PickpocketMod
             Widgets.DrawBox(barRect, 2);
             GUI.color = Color.white;
 
-            float arrowX = barX + arrowVector * METRIC_BAR_W;
+            float arrowX = barX + markerPosition * METRIC_BAR_W;
             Color arrowColor = isSettled
                 ? (isSuccessful ? new Color(0.3f, 0.9f, 0.3f) : new Color(0.9f, 0.3f, 0.3f))
                 : Color.white;
