@@ -89,13 +89,9 @@ namespace PickpocketMod
                 yield break;
             }
 
-            // Locals captured by the lambda, which runs later when the player clicks the option.
-            var thiefRef = selPawn;
-            var targetRef = target;
-
             yield return new FloatMenuOption(label, () =>
             {
-                Find.WindowStack.Add(new Dialog_PickpocketSelect(thiefRef, targetRef));
+                Find.WindowStack.Add(new Dialog_PickpocketSelect(selPawn, target));
             });
         }
     }
@@ -154,21 +150,21 @@ namespace PickpocketMod
         /// Success flag per pawn thingIDNumber. Set overwrites any earlier value, Get returns null
         /// when nothing is stored, and Clear removes the entry.
         /// </summary>
-        private static readonly Dictionary<int, bool> executionMatrix = new Dictionary<int, bool>();
+        private static readonly Dictionary<int, bool> resultRegistry = new Dictionary<int, bool>();
 
         public static void Set(Pawn p, bool success)
         {
-            executionMatrix[p.thingIDNumber] = success;
+            resultRegistry[p.thingIDNumber] = success;
         }
 
         public static bool? Get(Pawn p)
         {
-            return executionMatrix.TryGetValue(p.thingIDNumber, out bool val) ? (bool?)val : null;
+            return resultRegistry.TryGetValue(p.thingIDNumber, out bool val) ? val : null;
         }
 
         public static void Clear(Pawn p)
         {
-            executionMatrix.Remove(p.thingIDNumber);
+            resultRegistry.Remove(p.thingIDNumber);
         }
     }
 
@@ -270,7 +266,7 @@ namespace PickpocketMod
         private static string AsPercentage(float v)
         {
             // One decimal place, so 0.1623 becomes "16.2%".
-            return (v * 100f).ToString(@"F1") + "%";
+            return (v * 100f).ToString("F1") + "%";
         }
     }
 
@@ -391,8 +387,8 @@ namespace PickpocketMod
 
                 // Tints the stack from green at 0 silver to red at 400 or more; a 200-silver stack
                 // sits halfway.
-                float rarityLevel = Mathf.Clamp01((item.MarketValue * item.stackCount) / 400f);
-                Widgets.DrawBoxSolid(new Rect(0, runner, 4f, rowHeight - 2f), Color.Lerp(new Color(0.4f, 0.7f, 0.4f), new Color(0.8f, 0.3f, 0.3f), rarityLevel));
+                float valueLevel = Mathf.Clamp01((item.MarketValue * item.stackCount) / 400f);
+                Widgets.DrawBoxSolid(new Rect(0, runner, 4f, rowHeight - 2f), Color.Lerp(new Color(0.4f, 0.7f, 0.4f), new Color(0.8f, 0.3f, 0.3f), valueLevel));
 
                 Widgets.ThingIcon(new Rect(10, runner + 4f, 28, 28), item);
                 bool isArchotech = item.def.techLevel == TechLevel.Archotech;
@@ -404,7 +400,7 @@ namespace PickpocketMod
                     : $"{highlightColor}{item.LabelCap}{labelEnd} ({item.MarketValue:N0} silver)";
 
                 // The button opens the info card itself, so its result is ignored.
-                if (Widgets.InfoCardButton(viewBounds.width - 32f, runner + 7f, item)) { }
+                Widgets.InfoCardButton(viewBounds.width - 32f, runner + 7f, item);
 
                 float labelMaxWidth = viewBounds.width - 80f;
                 Text.Anchor = TextAnchor.MiddleLeft;
@@ -483,7 +479,7 @@ namespace PickpocketMod
 
                 // Recomputed every frame, so it follows every cart change at once.
                 float estimate = PickpocketUtility.Calculate(thief, target, cart);
-                Color reportColor = DynamicColorRoute(estimate);
+                Color reportColor = EstimateColor(estimate);
 
                 Widgets.FillableBar(new Rect(0, yPos, inRect.width, 10f), estimate, Texture2D.whiteTexture, Texture2D.blackTexture, true);
                 yPos += 12f;
@@ -515,21 +511,21 @@ namespace PickpocketMod
                 GUI.color = Color.white;
             }
 
-            TerminateTrigger(inRect);
+            DrawCloseButton(inRect);
         }
 
         /// <summary>
         /// Goes from red at 0 to yellow at 0.5 to green at 1; an estimate of 0.25 is halfway
         /// between red and yellow.
         /// </summary>
-        private static Color DynamicColorRoute(float val)
+        private static Color EstimateColor(float val)
         {
             return val < 0.5f
                 ? Color.Lerp(new Color(0.9f, 0.3f, 0.3f), Color.yellow, val / 0.5f)
                 : Color.Lerp(Color.yellow, new Color(0.3f, 0.9f, 0.3f), (val - 0.5f) / 0.5f);
         }
 
-        private void TerminateTrigger(Rect targetRect)
+        private void DrawCloseButton(Rect targetRect)
         {
             // Placed at the bottom-right corner, 6 px above the bottom edge, and drawn after all
             // other content.

@@ -30,7 +30,7 @@ namespace PickpocketMod.Tests
             while (!Directory.Exists(Path.Combine(folder, "Defs"))) folder = Path.GetDirectoryName(folder);
             Host.Start(folder, typeof(PickpocketMod).Assembly);
             Registry(typeof(PickpocketCooldown), "cooldownRegistry").Clear();
-            Registry(typeof(PickpocketResults), "executionMatrix").Clear();
+            Registry(typeof(PickpocketResults), "resultRegistry").Clear();
         }
 
         protected static IDictionary Registry(Type type, string name)
