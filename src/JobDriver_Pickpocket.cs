@@ -18,7 +18,7 @@ namespace PickpocketMod
 {
     public class JobDriver_Pickpocket : JobDriver
     {
-        private Pawn TargetActor => (Pawn)job.targetA.Thing;
+        private Pawn Victim => (Pawn)job.targetA.Thing;
 
         /// <summary>
         /// No reservation is made on the victim or the items; this always reports success.
@@ -42,7 +42,7 @@ namespace PickpocketMod
             evaluateResolution.initAction = () =>
             {
                 Pawn operative = evaluateResolution.actor;
-                Pawn victim    = TargetActor;
+                Pawn victim    = Victim;
 
                 Dictionary<Thing, int> validPayload = new Dictionary<Thing, int>();
                 if (job.targetQueueB != null && job.countQueue != null)
@@ -78,13 +78,13 @@ namespace PickpocketMod
 
                 PickpocketResults.Clear(operative);
 
-                if (success) ActionSuccessLifecycle(operative, victim, validPayload);
-                else         ActionFailureLifecycle(operative, victim);
+                if (success) ResolveSuccess(operative, victim, validPayload);
+                else         ResolveFailure(operative, victim);
             };
             yield return evaluateResolution;
         }
 
-        private void ActionSuccessLifecycle(Pawn operative, Pawn victim, Dictionary<Thing, int> cart)
+        private void ResolveSuccess(Pawn operative, Pawn victim, Dictionary<Thing, int> cart)
         {
             float cumulativeRevenueValue = 0f;
             string assetManifestList      = "";
@@ -127,7 +127,7 @@ namespace PickpocketMod
                 ThoughtDef.Named("SOH_PickpocketThiefSuccess"));
         }
 
-        private void ActionFailureLifecycle(Pawn operative, Pawn victim)
+        private void ResolveFailure(Pawn operative, Pawn victim)
         {
             Messages.Message(
                 operative.LabelShort.CapitalizeFirst() +
